@@ -4,6 +4,7 @@ using SafeQUIClient.CommandHandlers;
 using SafeQUIClient.Commands;
 using SafeQUIClient.NamedPipes.Server;
 using SafeQUIClient.Parsers;
+using Message = SafeQUIClient.Parsers.Message;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
