@@ -81,23 +81,17 @@ namespace MaterialSkin
 	{
 		/// <summary>Main colour.</summary>
 		public readonly Color PrimaryColor;
-		/// <summary>Darker main colour.</summary>
-		public readonly Color DarkPrimaryColor;
-		/// <summary>Lighter main colour.</summary>
-		public readonly Color LightPrimaryColor;
 		/// <summary>Accent colour.</summary>
 		public readonly Color AccentColor;
 		/// <summary>Colour of text on the main colour.</summary>
 		public readonly Color TextColor;
 
 		/// <summary>
-		/// Creates a scheme from palette entries.
+		/// Creates a scheme from palette entries; the darker and lighter main colours go unused here.
 		/// </summary>
 		public ColorScheme(Primary primary, Primary darkPrimary, Primary lightPrimary, Accent accent, TextShade textShade)
 		{
 			PrimaryColor = FromRgb((int)primary);
-			DarkPrimaryColor = FromRgb((int)darkPrimary);
-			LightPrimaryColor = FromRgb((int)lightPrimary);
 			AccentColor = FromRgb((int)accent);
 			TextColor = FromRgb((int)textShade);
 		}
