@@ -197,8 +197,9 @@ namespace SafeQWindows
                             // Receive and reply request
                             ReceiveAndReply(pipeStream);
 
-                            // End the wait on the current instance and put next instance in place
+                            // End the wait on the current instance, release it and put next instance in place
                             pipeStream.EndWaitForConnection(ar);
+                            pipeStream.Dispose();
                             pipeStream = pipeStreamNextClient;
 
                             // Update data for next connection operations

@@ -48,7 +48,11 @@ namespace SafeQWindows
                     out dummyWindowProcessId);
 
             // The window is already on the foreground thread, so there is nothing to attach.
-            if (windowThreadProcessId == windowForegroundThreadProcessId) return;
+            if (windowThreadProcessId == windowForegroundThreadProcessId)
+            {
+                SetForegroundWindow(windowHandle);
+                return;
+            }
 
             AttachThreadInput(windowForegroundThreadProcessId, windowThreadProcessId, 1);
             SetForegroundWindow(windowHandle);

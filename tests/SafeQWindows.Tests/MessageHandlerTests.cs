@@ -116,9 +116,14 @@ namespace SafeQWindows.Tests
 		[Fact]
 		public void AuthUserPassCancelsWhenTheTimeoutPasses()
 		{
-			Task<Message> request = Start("AuthUserPass", new Dictionary<string, string> { { "job", "Late.pdf" }, { "login", "bob" }, { "message", "" }, { "timeout", "1" } });
+			Task<Message> request = Start("AuthUserPass", new Dictionary<string, string> { { "job", "Late.pdf" }, { "login", "bob" }, { "message", "" }, { "timeout", "2" } });
+			UsernamePasswordDialog dialog = WaitForForm<UsernamePasswordDialog>("Job: Late.pdf");
+			// The timer calls back on a thread of the pool: the dialog must still close on its own thread.
+			bool closedOnItsThread = false;
+			dialog.Invoke(new Action(() => dialog.FormClosing += (sender, e) => closedOnItsThread = !dialog.InvokeRequired));
 
 			Assert.Equal("Cancel", request.Result.MessageContents["result"]);
+			Assert.True(closedOnItsThread);
 			Form timeoutBox = WaitForForm<Form>("Timeout");
 			timeoutBox.Invoke(new Action(timeoutBox.Close));
 		}

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using SafeQUIClient.NamedPipes.Client;
+using SafeQUIClient.NamedPipes.NativeMethods;
 using SafeQUIClient.NamedPipes.Security;
 using SafeQUIClient.NamedPipes.Server;
 using SafeQUIClient.Parsers;
@@ -23,6 +25,23 @@ namespace SafeQWindows.Tests
 		{
 			pipeName = @"\\.\pipe\safeq_test_" + Guid.NewGuid().ToString("N");
 			return new NamedPipeServerStream(pipeName, PipeDirection.Duplex, PipeMode.MessageType | PipeMode.MessageRead, 0, null);
+		}
+
+		// Reads back the security attributes that a server stream hands to CreateNamedPipe.
+		private class SecurityAttributesOf : NamedPipeServerStream
+		{
+			public PipeNativeMethods.SECURITY_ATTRIBUTES Attributes;
+			public PipeNativeMethods.SECURITY_DESCRIPTOR Descriptor;
+
+			public SecurityAttributesOf(string pipeName)
+				: base(pipeName, PipeDirection.Duplex, PipeMode.MessageType | PipeMode.MessageRead, 0, null)
+			{
+				IntPtr attributesPtr = IntPtr.Zero, descriptorPtr = IntPtr.Zero;
+				AllocSecurityPointers(ref attributesPtr, ref descriptorPtr);
+				Attributes = (PipeNativeMethods.SECURITY_ATTRIBUTES)Marshal.PtrToStructure(attributesPtr, typeof(PipeNativeMethods.SECURITY_ATTRIBUTES));
+				Descriptor = (PipeNativeMethods.SECURITY_DESCRIPTOR)Marshal.PtrToStructure(descriptorPtr, typeof(PipeNativeMethods.SECURITY_DESCRIPTOR));
+				FreeSecurityPointers(ref attributesPtr, ref descriptorPtr);
+			}
 		}
 
 		// One connection, as PipeServer.Start serves it: wait, receive and reply, end the wait.
@@ -58,6 +77,17 @@ namespace SafeQWindows.Tests
 			Assert.Equal("True", saved.MessageContents["result"]);
 			Assert.Equal("ReadProperty", read.Name);
 			Assert.Equal(value, read.MessageContents["value"]);
+		}
+
+		[Fact]
+		public void TheServerPipeHasNoNullDaclAndNoInheritableHandle()
+		{
+			using (SecurityAttributesOf stream = new SecurityAttributesOf(@"\\.\pipe\safeq_test_" + Guid.NewGuid().ToString("N")))
+			{
+				Assert.Equal(0, stream.Attributes.bInheritHandle);
+				// SE_DACL_PRESENT (0x4) with no DACL is a null DACL: full access for every user.
+				Assert.False((stream.Descriptor.control & 0x4) != 0 && stream.Descriptor.dacl == IntPtr.Zero);
+			}
 		}
 
 		[Fact]

@@ -65,7 +65,9 @@ namespace SafeQWindows.Dialogs
 
             CultureInfo culture = ci.TwoLetterISOLanguageName.ToLower() == "fr" ? CultureInfo.CreateSpecificCulture("fr") : CultureInfo.CreateSpecificCulture("en");
         
-            DialogResult = DialogResult.Cancel;
+            // The timer calls back on a thread of the pool: the dialog is closed on its own thread.
+            if (InvokeRequired) BeginInvoke(new Action(() => DialogResult = DialogResult.Cancel));
+            else DialogResult = DialogResult.Cancel;
     
             msgtime = rm.GetString("timeout");
             MessageBox.Show(msgtime, "Timeout", MessageBoxButtons.OK, MessageBoxIcon.Warning);

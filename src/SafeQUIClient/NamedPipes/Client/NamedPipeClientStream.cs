@@ -66,6 +66,8 @@ namespace SafeQUIClient.NamedPipes.Client
 		public void Dispose()
 		{
 			PipeNativeMethods.CloseHandle(pipeHandle);
+			// Closed above, so the safe handle must not close it again
+			pipeHandle.SetHandleAsInvalid();
 		}
 	}
 }

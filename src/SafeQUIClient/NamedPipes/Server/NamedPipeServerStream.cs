@@ -87,7 +87,9 @@ namespace SafeQUIClient.NamedPipes.Server
 			PipeNativeMethods.InitializeSecurityDescriptor(tempPointer, PipeNativeMethods.SECURITY_DESCRIPTOR_REVISION);
 			PipeNativeMethods.SECURITY_DESCRIPTOR sd = (PipeNativeMethods.SECURITY_DESCRIPTOR)Marshal.PtrToStructure(tempPointer, typeof(PipeNativeMethods.SECURITY_DESCRIPTOR));
 			Marshal.FreeHGlobal(tempPointer);
-			if (!PipeNativeMethods.SetSecurityDescriptorDacl(ref sd, true, IntPtr.Zero, false)) throw new ApplicationException("Could not setup DACL for pipe, win32 error : " + Marshal.GetLastWin32Error());
+			// No DACL in the descriptor, so the pipe gets the default DACL of the user's token; a
+			// null DACL would give every user full access.
+			if (!PipeNativeMethods.SetSecurityDescriptorDacl(ref sd, false, IntPtr.Zero, false)) throw new ApplicationException("Could not setup DACL for pipe, win32 error : " + Marshal.GetLastWin32Error());
 		
 			SecurityDescriptorPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PipeNativeMethods.SECURITY_DESCRIPTOR)));
 			Marshal.StructureToPtr(sd, SecurityDescriptorPtr, false);
@@ -96,7 +98,7 @@ namespace SafeQUIClient.NamedPipes.Server
 
 			sa.nLength = Marshal.SizeOf(typeof(PipeNativeMethods.SECURITY_ATTRIBUTES));
 			sa.lpSecurityDescriptor = SecurityDescriptorPtr;
-			sa.bInheritHandle = 1;
+			sa.bInheritHandle = 0;
 
 			SecurityAttributesPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PipeNativeMethods.SECURITY_ATTRIBUTES)));
 			Marshal.StructureToPtr(sa, SecurityAttributesPtr, false);
@@ -124,6 +126,7 @@ namespace SafeQUIClient.NamedPipes.Server
             base.Dispose(isClosing);
             if (!isClosing) return; //Are we closing explicitly, or from inside the runtime?
             PipeNativeMethods.CloseHandle(this.pipeHandle); //If not, we're using safehandles
+            this.pipeHandle.SetHandleAsInvalid(); //Closed above, so the safe handle must not close it again
             disposed = true;
         }
         /// <summary>
