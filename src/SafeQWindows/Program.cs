@@ -39,25 +39,25 @@ namespace SafeQWindows
         public static void MySetForegroundWindow(IntPtr windowHandle)
         {
             int dummyWindowProcessId;
-            var windowThreadProcessId = GetWindowThreadProcessId(
+            var windowThreadId = GetWindowThreadProcessId(
                 new HandleRef(null, windowHandle),
                     out dummyWindowProcessId);
 
-            var windowForegroundThreadProcessId = GetWindowThreadProcessId(
+            var foregroundThreadId = GetWindowThreadProcessId(
                 new HandleRef(null, GetForegroundWindow()),
                     out dummyWindowProcessId);
 
             // The window is already on the foreground thread, so there is nothing to attach.
-            if (windowThreadProcessId == windowForegroundThreadProcessId)
+            if (windowThreadId == foregroundThreadId)
             {
                 SetForegroundWindow(windowHandle);
                 return;
             }
 
-            AttachThreadInput(windowForegroundThreadProcessId, windowThreadProcessId, 1);
+            AttachThreadInput(foregroundThreadId, windowThreadId, 1);
             SetForegroundWindow(windowHandle);
             // Detaching again keeps the two threads' input from staying joined.
-            AttachThreadInput(windowForegroundThreadProcessId, windowThreadProcessId, 0);
+            AttachThreadInput(foregroundThreadId, windowThreadId, 0);
         }
 
         private static void ReduceMemoryConsumptionInternal()
@@ -106,7 +106,7 @@ namespace SafeQWindows
 
             // Zero means no options; right-to-left reading is added only for right-to-left UI
             // cultures.
-            MessageBoxOptions mbo = (MessageBoxOptions)0;
+            MessageBoxOptions mbo = 0;
             if (CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft)
                 mbo |= MessageBoxOptions.RtlReading;
 
