@@ -78,9 +78,9 @@ namespace SafeQWindows
             /// <summary>
             /// Creates a global event with specified name
             /// </summary>
-            /// <param name="paramName">the name of the event</param>
+            /// <param name="eventName">the name of the event</param>
             /// <returns>the event instance</returns>
-            private EventWaitHandle CreateGlobalEvent(string paramName)
+            private EventWaitHandle CreateGlobalEvent(string eventName)
             {
                 // Stays null, and is returned as null, when every attempt fails.
                 EventWaitHandle ewh = null;
@@ -118,7 +118,7 @@ namespace SafeQWindows
                 for (int attempt = 0; attempt < maxEventCreationAttempts; attempt++)
                 {
                     // The name of the event must be prefixed with 'Global\' to allow it to be created in a different session than the process running it (for different users session).
-                    string uniqueEventName = @"Global\" + paramName;
+                    string uniqueEventName = @"Global\" + eventName;
                     bool exception = false;
                     try
                     {
@@ -126,7 +126,7 @@ namespace SafeQWindows
                         // in every session sees the stop. createdNew is ignored: creating the
                         // event and opening an existing one both count as success, and the
                         // security rules apply only when it is newly created.
-                        ewh = new EventWaitHandle(initialState: false, mode: EventResetMode.ManualReset, name: uniqueEventName, createdNew: out bool krc, eventSecurity: ewhSecurity); // Create the sync object
+                        ewh = new EventWaitHandle(initialState: false, mode: EventResetMode.ManualReset, name: uniqueEventName, createdNew: out _, eventSecurity: ewhSecurity); // Create the sync object
                         eventCreated = true;
                     }
                     catch (UnauthorizedAccessException)
@@ -261,7 +261,7 @@ namespace SafeQWindows
                     byte[] replyBytes = handler.Handle(ms.ToArray());
 
                     // Send the reply
-                    pipeStream.Write(replyBytes, 0, (int)replyBytes.Length);
+                    pipeStream.Write(replyBytes, 0, replyBytes.Length);
                 }
                 catch (Exception e)
                 {
@@ -406,7 +406,7 @@ namespace SafeQWindows
                 Thread.Sleep(TimeSpan.FromSeconds(1));
                 // A file named "lock" next to the executable stops the server from starting.
                 var lockFile = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\lock";
-                if(File.Exists(lockFile) == true)
+                if(File.Exists(lockFile))
                 {
                     Console.WriteLine("Client start is prohibited by existing lock file: {0}", lockFile);
                     Application.Exit();
