@@ -6,7 +6,6 @@ using System.Data;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Exception = System.Exception;
 using MaterialSkin.Controls;
 using SafeQUIClient.NamedPipes.Client;
 using System.Resources;
@@ -48,9 +47,7 @@ namespace SafeQWindows.Dialogs
         }
         protected void InitializeTimeout(TimeSpan timeout)
         {
-            var period = TimeSpan.FromMilliseconds(-1);
-
-            timer = new System.Threading.Timer(timer_Tick, null, timeout, period);
+            timer = new System.Threading.Timer(timer_Tick, null, timeout, Timeout.InfiniteTimeSpan);
 
         }
 
