@@ -285,7 +285,7 @@ namespace SafeQUIClient.NamedPipes.Server
 		#endregion
 		#region Access Control
 		/// <summary>
-		/// Sets the access control <see cref="PipeSecurity">security</see> for the pipe.
+		/// Sets the access control <see cref="NamedPipeSecurity">security</see> for the pipe.
 		/// </summary>
 		/// <param name="security"></param>
 		public void SetAccessControl(NamedPipeSecurity security)
@@ -293,7 +293,7 @@ namespace SafeQUIClient.NamedPipes.Server
 			security.Persist(this.pipeHandle);
 		}
 		/// <summary>
-		/// Retrieves the access control <see cref="PipeSecurity">security</see> for the pipe.
+		/// Retrieves the access control <see cref="NamedPipeSecurity">security</see> for the pipe.
 		/// </summary>
 		/// <returns></returns>
 		public NamedPipeSecurity GetAccessControl()
